@@ -1,0 +1,65 @@
+using interaction_with_equipment.Equipment.Protocol.J1939;
+using System;
+using System.Runtime.InteropServices;
+
+namespace interaction_with_equipment.Equipment.Operation.J1939
+{
+    /// <summary>
+    /// Установка производственных настроек
+    /// </summary>
+    class SetProductionSettingsJ1939 : IOperation
+    {
+        public string Name { get; set; }
+        public bool IsWork { get; set; } = false;
+        public int PercentOfCompletion { get; }
+
+        public int BlockNumber { get; set; }    //блок с которым работаем
+        public ProdSettingsJ1939 Settings = new ProdSettingsJ1939();
+
+        public SetProductionSettingsJ1939()
+        {
+            Operation.OperationList.Add(this);
+        }
+
+        public bool Start(int block, ProdSettingsJ1939 p)
+        {
+            BlockNumber = block;
+            Settings = p;
+
+            return Start();
+        }
+
+        public bool Start()
+        {
+            WritePreferJ1939 Wr = new WritePreferJ1939();
+            Wr.Adress = 134247424;
+            Wr.NumWord = (ushort)(Marshal.SizeOf(Wr.Settings) / 4);
+            Wr.Settings = Settings;
+
+            byte[] tempStruct = new byte[Marshal.SizeOf(Wr)];
+            Array.Copy(Link.RawSerialize(Wr), 0, tempStruct, 0, Marshal.SizeOf(Wr));
+
+            uint ID = J1939Protocol.GetID(0x01, false, false, 0xE9, (byte)BlockNumber, 0x00);
+            byte[] TxData = new byte[8];
+            int counter = 0;
+            while (counter < Marshal.SizeOf(Wr) / 7 + (Marshal.SizeOf(Wr) % 7 == 0 ? 0 : 1))
+            {
+                int count_byte = Marshal.SizeOf(Wr) - (counter * 7) < 7 ? Marshal.SizeOf(Wr) - counter * 7 : 7;
+                TxData[0] = (byte)counter;
+                Array.Copy(tempStruct, counter * 7, TxData, 1, count_byte);
+                if (!J1939Protocol.TxDataJ1939(ID, TxData, count_byte + 0x01))
+                    return false;
+                counter++;
+            }
+            return true;
+        }
+
+        public void Stop()
+        {
+            if (IsWork)
+            {
+                IsWork = false;
+            }
+        }
+    }
+}
