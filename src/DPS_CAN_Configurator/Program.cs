@@ -8,6 +8,32 @@ namespace DPS_CAN_Configurator
     using interaction_with_equipment.Equipment;
     using interaction_with_equipment.Equipment.Operation.J1939;
 
+    static class Program
+    {
+        /// <summary>
+        /// Главная точка входа для приложения.
+        /// </summary>
+        [System.STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm(LoadLang()));
+        }
+
+        /// <summary>
+        /// Заполняет Lang строками из ресурсов: имя поля - ключ строки
+        /// </summary>
+        public static Lang LoadLang()
+        {
+            Lang lang = new Lang();
+            ResourceManager rm = Resources.ResourceManager;
+            foreach (var field in typeof(Lang).GetFields())
+                field.SetValue(lang, rm.GetString(field.Name));
+            return lang;
+        }
+    }
+
     /// <summary>
     /// Holds one UI string per field; the field name is the key for that text, so renaming a field
     /// changes which text it gets.

@@ -68,7 +68,7 @@ namespace interaction_with_equipment.Equipment.Operation.J1939
             dCmdJ1939.ID_Mask = 0xFFFFFFFF;
             dCmdJ1939.Completion += RxData;
 
-            OperationList.Add(this);
+            Operation.OperationList.Add(this);
 
             Link.Tic += Tic;
             ListParam = new List<PreferIndividual>();
