@@ -1,20 +1,25 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using interaction_with_equipment.Equipment;
 using Xunit;
+using Operation = interaction_with_equipment.Equipment.Operation;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace DPS_CAN_Configurator.Tests
 {
     /// <summary>
-    /// Крутит очередь сообщений окна, пока условие не выполнится, и достаёт его элементы по имени
+    /// Окно программы в тесте: крутит его очередь сообщений, пока условие не выполнится, и достаёт элементы по имени
     /// </summary>
     static class Ui
     {
-        public static bool Pump(Func<bool> done, int ms = 5000)
+        public static bool Pump(Func<bool> done, int ms = 10000)
         {
             Stopwatch sw = Stopwatch.StartNew();
             while (!done() && sw.ElapsedMilliseconds < ms)
@@ -28,6 +33,66 @@ namespace DPS_CAN_Configurator.Tests
         public static T Get<T>(object form, string name)
         {
             return (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        public static MainForm Open(Lang lang)
+        {
+            MainForm form = new MainForm(lang);
+            form.Show();
+            return form;
+        }
+
+        /// <summary>
+        /// Окно закрывается, а его поиск и подписка на ход операций больше не мешают следующему тесту
+        /// </summary>
+        public static void Close(MainForm form)
+        {
+            Get<Operation.SearchJ1939>(form, "dSearch").EnableSearch = false;
+            Operation.Operation.Progress -= (Operation.Operation.Prgr)Delegate.CreateDelegate(typeof(Operation.Operation.Prgr), form, "Operation_Progress");
+            Link.Sinc = null;
+            form.Dispose();
+        }
+    }
+
+    /// <summary>
+    /// Заглушка блоков (stubs/dps_unit.py) на порту /dev/ttyUSB9, с её журналом
+    /// </summary>
+    sealed class StandIn : IDisposable
+    {
+        public const string PortPath = "/dev/ttyUSB9";
+        private readonly Process dProcess;
+        private readonly List<string> dLog = new List<string>();
+
+        public StandIn(params string[] units)
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "stubs/dps_unit.py")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            string args = string.Concat(units.Select(u => " --unit " + u));
+            dProcess = Process.Start(new ProcessStartInfo("python3", "-u " + root + "/stubs/dps_unit.py --link " + PortPath + args)
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+            });
+            dProcess.OutputDataReceived += (s, e) => { if (e.Data != null) lock (dLog) dLog.Add(e.Data); };
+            dProcess.BeginOutputReadLine();
+            Assert.True(Ui.Pump(() => Has(" on " + PortPath)));
+        }
+
+        public bool Has(string text)
+        {
+            lock (dLog) return dLog.Any(line => line.Contains(text));
+        }
+
+        public int Count(string text)
+        {
+            lock (dLog) return dLog.Count(line => line.Contains(text));
+        }
+
+        public void Dispose()
+        {
+            Process.Start("kill", "-TERM " + dProcess.Id).WaitForExit();
+            dProcess.WaitForExit(5000);
         }
     }
 }

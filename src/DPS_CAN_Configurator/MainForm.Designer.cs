@@ -31,6 +31,11 @@ namespace DPS_CAN_Configurator
             this.statusStrip = new System.Windows.Forms.StatusStrip();
             this.toolStripProgressBar = new System.Windows.Forms.ToolStripProgressBar();
             this.toolStripStatusLabel = new System.Windows.Forms.ToolStripStatusLabel();
+            this.labelInfoNames = new System.Windows.Forms.Label();
+            this.labelInfo = new System.Windows.Forms.Label();
+            this.labelValueNames = new System.Windows.Forms.Label();
+            this.labelValue = new System.Windows.Forms.Label();
+            this.comboBoxUnits = new System.Windows.Forms.ComboBox();
             this.statusStrip.SuspendLayout();
             this.SuspendLayout();
             // 
@@ -54,15 +59,58 @@ namespace DPS_CAN_Configurator
             this.toolStripStatusLabel.Name = "toolStripStatusLabel";
             this.toolStripStatusLabel.Size = new System.Drawing.Size(0, 17);
             // 
+            // labelInfoNames
+            // 
+            this.labelInfoNames.AutoSize = true;
+            this.labelInfoNames.Location = new System.Drawing.Point(12, 12);
+            this.labelInfoNames.Name = "labelInfoNames";
+            this.labelInfoNames.TabIndex = 1;
+            // 
+            // labelInfo
+            // 
+            this.labelInfo.AutoSize = true;
+            this.labelInfo.Location = new System.Drawing.Point(200, 12);
+            this.labelInfo.Name = "labelInfo";
+            this.labelInfo.TabIndex = 2;
+            // 
+            // labelValueNames
+            // 
+            this.labelValueNames.AutoSize = true;
+            this.labelValueNames.Location = new System.Drawing.Point(12, 120);
+            this.labelValueNames.Name = "labelValueNames";
+            this.labelValueNames.TabIndex = 3;
+            // 
+            // labelValue
+            // 
+            this.labelValue.AutoSize = true;
+            this.labelValue.Location = new System.Drawing.Point(200, 120);
+            this.labelValue.Name = "labelValue";
+            this.labelValue.TabIndex = 4;
+            // 
+            // comboBoxUnits
+            // 
+            this.comboBoxUnits.DropDownStyle = System.Windows.Forms.ComboBoxStyle.DropDownList;
+            this.comboBoxUnits.Location = new System.Drawing.Point(300, 12);
+            this.comboBoxUnits.Name = "comboBoxUnits";
+            this.comboBoxUnits.Size = new System.Drawing.Size(80, 21);
+            this.comboBoxUnits.TabIndex = 5;
+            this.comboBoxUnits.SelectedIndexChanged += new System.EventHandler(this.comboBoxUnits_SelectedIndexChanged);
+            // 
             // MainForm
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(984, 600);
+            this.Controls.Add(this.comboBoxUnits);
+            this.Controls.Add(this.labelValue);
+            this.Controls.Add(this.labelValueNames);
+            this.Controls.Add(this.labelInfo);
+            this.Controls.Add(this.labelInfoNames);
             this.Controls.Add(this.statusStrip);
             this.Name = "MainForm";
             this.Text = "DPS CAN Configurator";
             this.Load += new System.EventHandler(this.MainForm_Load);
+            this.Shown += new System.EventHandler(this.MainForm_Shown);
             this.statusStrip.ResumeLayout(false);
             this.statusStrip.PerformLayout();
             this.ResumeLayout(false);
@@ -75,5 +123,10 @@ namespace DPS_CAN_Configurator
         private System.Windows.Forms.StatusStrip statusStrip;
         private System.Windows.Forms.ToolStripProgressBar toolStripProgressBar;
         private System.Windows.Forms.ToolStripStatusLabel toolStripStatusLabel;
+        private System.Windows.Forms.Label labelInfoNames;
+        private System.Windows.Forms.Label labelInfo;
+        private System.Windows.Forms.Label labelValueNames;
+        private System.Windows.Forms.Label labelValue;
+        private System.Windows.Forms.ComboBox comboBoxUnits;
     }
 }

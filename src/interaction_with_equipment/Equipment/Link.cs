@@ -25,6 +25,8 @@ namespace interaction_with_equipment.Equipment
 
         public static System.Timers.Timer TicTimer { get; } = new System.Timers.Timer();
 
+        private static readonly object dReceiveLock = new object();
+
         public static bool FlagBusy { get; set; } = false;//Флаг, указывающий занята ли линия(Отправка и приём)
         static Link()
         {
@@ -72,6 +74,8 @@ namespace interaction_with_equipment.Equipment
         {
             // No ticks are delivered until Sinc is set, so all timeouts stand still until then.
             if (Sinc == null) return;
+            // Mono не вызывает DataReceived, поэтому принятое читается здесь, в каждом тике
+            if (Port.IsOpen) ReceivedByte(null, null);
             if (Sinc.InvokeRequired)//Нужен вызов из другого потока
             {
                 // Tic is passed without a null check; with no subscribers the invoke fails on the
@@ -90,6 +94,8 @@ namespace interaction_with_equipment.Equipment
         {
             try
             {
+                // Читает один поток за раз (тик или DataReceived), так байты идут по порядку
+                lock (dReceiveLock)
                 while (Link.Port.BytesToRead != 0)
                 {
                     Byte byteTemp = (Byte)Link.Port.ReadByte();
