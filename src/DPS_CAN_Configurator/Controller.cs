@@ -149,6 +149,9 @@ namespace DPS_CAN_Configurator
             Operation.Operation.InProgress(100, lg.SuccessSave);
             // Resets through the group address 0xF0 rather than the unit's own address.
             dReset.Start(0xF0); //перезагрузка
+            //чтение записанного для проверки
+            dError = 0;
+            dGetProductionSettings.Start((byte)adr, 100);
         }
         /// <summary>
         /// Функция выводит запрос на доступ к блоку и получение настроек с блока

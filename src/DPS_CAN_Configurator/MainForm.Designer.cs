@@ -36,7 +36,16 @@ namespace DPS_CAN_Configurator
             this.labelValueNames = new System.Windows.Forms.Label();
             this.labelValue = new System.Windows.Forms.Label();
             this.comboBoxUnits = new System.Windows.Forms.ComboBox();
+            this.labelPorogMax = new System.Windows.Forms.Label();
+            this.numericPorogMax = new System.Windows.Forms.NumericUpDown();
+            this.labelPorogMin = new System.Windows.Forms.Label();
+            this.numericPorogMin = new System.Windows.Forms.NumericUpDown();
+            this.buttonRead = new System.Windows.Forms.Button();
+            this.buttonWrite = new System.Windows.Forms.Button();
+            this.tabControlTables = new System.Windows.Forms.TabControl();
             this.statusStrip.SuspendLayout();
+            ((System.ComponentModel.ISupportInitialize)(this.numericPorogMax)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(this.numericPorogMin)).BeginInit();
             this.SuspendLayout();
             // 
             // statusStrip
@@ -96,11 +105,81 @@ namespace DPS_CAN_Configurator
             this.comboBoxUnits.TabIndex = 5;
             this.comboBoxUnits.SelectedIndexChanged += new System.EventHandler(this.comboBoxUnits_SelectedIndexChanged);
             // 
+            // labelPorogMax
+            // 
+            this.labelPorogMax.AutoSize = true;
+            this.labelPorogMax.Location = new System.Drawing.Point(12, 252);
+            this.labelPorogMax.Name = "labelPorogMax";
+            this.labelPorogMax.TabIndex = 6;
+            // 
+            // numericPorogMax
+            // 
+            this.numericPorogMax.Location = new System.Drawing.Point(200, 250);
+            this.numericPorogMax.Maximum = new decimal(new int[] {
+            65535,
+            0,
+            0,
+            0});
+            this.numericPorogMax.Name = "numericPorogMax";
+            this.numericPorogMax.Size = new System.Drawing.Size(80, 20);
+            this.numericPorogMax.TabIndex = 7;
+            // 
+            // labelPorogMin
+            // 
+            this.labelPorogMin.AutoSize = true;
+            this.labelPorogMin.Location = new System.Drawing.Point(12, 278);
+            this.labelPorogMin.Name = "labelPorogMin";
+            this.labelPorogMin.TabIndex = 8;
+            // 
+            // numericPorogMin
+            // 
+            this.numericPorogMin.Location = new System.Drawing.Point(200, 276);
+            this.numericPorogMin.Maximum = new decimal(new int[] {
+            65535,
+            0,
+            0,
+            0});
+            this.numericPorogMin.Name = "numericPorogMin";
+            this.numericPorogMin.Size = new System.Drawing.Size(80, 20);
+            this.numericPorogMin.TabIndex = 9;
+            // 
+            // buttonRead
+            // 
+            this.buttonRead.Enabled = false;
+            this.buttonRead.Location = new System.Drawing.Point(12, 320);
+            this.buttonRead.Name = "buttonRead";
+            this.buttonRead.Size = new System.Drawing.Size(180, 26);
+            this.buttonRead.TabIndex = 10;
+            this.buttonRead.Click += new System.EventHandler(this.buttonRead_Click);
+            // 
+            // buttonWrite
+            // 
+            this.buttonWrite.Enabled = false;
+            this.buttonWrite.Location = new System.Drawing.Point(200, 320);
+            this.buttonWrite.Name = "buttonWrite";
+            this.buttonWrite.Size = new System.Drawing.Size(180, 26);
+            this.buttonWrite.TabIndex = 11;
+            this.buttonWrite.Click += new System.EventHandler(this.buttonWrite_Click);
+            // 
+            // tabControlTables
+            // 
+            this.tabControlTables.Location = new System.Drawing.Point(400, 12);
+            this.tabControlTables.Name = "tabControlTables";
+            this.tabControlTables.Size = new System.Drawing.Size(572, 556);
+            this.tabControlTables.TabIndex = 12;
+            // 
             // MainForm
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(984, 600);
+            this.Controls.Add(this.tabControlTables);
+            this.Controls.Add(this.buttonWrite);
+            this.Controls.Add(this.buttonRead);
+            this.Controls.Add(this.numericPorogMin);
+            this.Controls.Add(this.labelPorogMin);
+            this.Controls.Add(this.numericPorogMax);
+            this.Controls.Add(this.labelPorogMax);
             this.Controls.Add(this.comboBoxUnits);
             this.Controls.Add(this.labelValue);
             this.Controls.Add(this.labelValueNames);
@@ -111,6 +190,8 @@ namespace DPS_CAN_Configurator
             this.Text = "DPS CAN Configurator";
             this.Load += new System.EventHandler(this.MainForm_Load);
             this.Shown += new System.EventHandler(this.MainForm_Shown);
+            ((System.ComponentModel.ISupportInitialize)(this.numericPorogMax)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(this.numericPorogMin)).EndInit();
             this.statusStrip.ResumeLayout(false);
             this.statusStrip.PerformLayout();
             this.ResumeLayout(false);
@@ -128,5 +209,12 @@ namespace DPS_CAN_Configurator
         private System.Windows.Forms.Label labelValueNames;
         private System.Windows.Forms.Label labelValue;
         private System.Windows.Forms.ComboBox comboBoxUnits;
+        private System.Windows.Forms.Label labelPorogMax;
+        private System.Windows.Forms.NumericUpDown numericPorogMax;
+        private System.Windows.Forms.Label labelPorogMin;
+        private System.Windows.Forms.NumericUpDown numericPorogMin;
+        private System.Windows.Forms.Button buttonRead;
+        private System.Windows.Forms.Button buttonWrite;
+        private System.Windows.Forms.TabControl tabControlTables;
     }
 }

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using interaction_with_equipment.Equipment;
 using interaction_with_equipment.Equipment.Operation.J1939;
@@ -18,6 +20,12 @@ namespace DPS_CAN_Configurator
         /// Подключенный блок: адрес и производственные настройки
         /// </summary>
         private ProdSettingsJ1939_ dUnit;
+        private Controller dController;
+        /// <summary>
+        /// Настройки блока на экране
+        /// </summary>
+        private Model dModel;
+        private DataGridView[] dGrids = new DataGridView[3];
 
         public MainForm(Lang l)
         {
@@ -27,7 +35,26 @@ namespace DPS_CAN_Configurator
                                               lg.ProtocolVersion, lg.HardwareVersion, lg.CalibrationDate);
             labelValueNames.Text = string.Join("\n", lg.CodeADC, lg.Pressure, lg.Load + " 1", lg.Temp + " 1",
                                                lg.Load + " 2", lg.Temp + " 2", lg.Load + " 3", lg.Temp + " 3");
+            labelPorogMax.Text = lg.UpThrDPS;
+            labelPorogMin.Text = lg.LowThrDPS;
+            buttonRead.Text = lg.ReadParam;
+            buttonWrite.Text = lg.WriteParam;
+            for (int i = 0; i < 3; i++)
+            {
+                DataGridView grid = dGrids[i] = new DataGridView { Dock = DockStyle.Fill };
+                grid.DataBindingComplete += (s, e) =>
+                {
+                    if (grid.Columns.Count != 3) return;
+                    grid.Columns[1].HeaderText = lg.Pressure;
+                    grid.Columns[2].HeaderText = lg.Load;
+                };
+                TabPage page = new TabPage(lg.Table + " " + (i + 1));
+                page.Controls.Add(grid);
+                tabControlTables.TabPages.Add(page);
+            }
             Operation.Operation.Progress += Operation_Progress;
+            dController = new Controller(lg);
+            dController.Completion += DController_Completion;
             dSearch.Completion += DSearch_Completion;
             dSearch.Value += DSearch_Value;
             dSearch.MultipleSensors += DSearch_MultipleSensors;
@@ -68,6 +95,7 @@ namespace DPS_CAN_Configurator
         {
             labelInfo.Text = "";
             labelValue.Text = "";
+            buttonRead.Enabled = pr != null;
             if (pr == null)
             {
                 if (Link.GetSerialPortsName().Count == 0) toolStripStatusLabel.Text = lg.ErrorCOMport;
@@ -101,6 +129,58 @@ namespace DPS_CAN_Configurator
         {
             if (comboBoxUnits.SelectedIndex < 0) return;
             dSearch.ReStart((int)comboBoxUnits.SelectedItem);
+            dSearch.EnableSearch = true;
+        }
+        #endregion
+
+        #region Чтение и запись настроек
+        /// <summary>
+        /// Пороги и таблицы модели на экран; таблицы ЦДД (тип 28) в пересчитанном виде, как их пишет Controller
+        /// </summary>
+        private void ShowModel(Model model)
+        {
+            dModel = model;
+            bool dds = model.ProdSettings.TypeDevice == 28;
+            labelPorogMax.Text = dds ? lg.UpThrDDS : lg.UpThrDPS;
+            labelPorogMin.Text = dds ? lg.LowThrDDS : lg.LowThrDPS;
+            numericPorogMax.Value = model.UserSettings.PorogMax;
+            numericPorogMin.Value = model.UserSettings.PorogMin;
+            DataTable[] tables = dds ? model.Table_ : model.Table;
+            for (int i = 0; i < 3; i++)
+                dGrids[i].DataSource = tables?[i];
+            buttonWrite.Enabled = tables != null;
+        }
+
+        private void buttonRead_Click(object sender, EventArgs e)
+        {
+            dSearch.EnableSearch = false;
+            dController.GetModel(1234, (uint)dUnit.BlockNumber);
+        }
+
+        /// <summary>
+        /// SetModel ждёт ответов блока, поэтому идёт не в потоке окна
+        /// </summary>
+        private void buttonWrite_Click(object sender, EventArgs e)
+        {
+            Model model = dModel;
+            model.UserSettings.PorogMax = (ushort)numericPorogMax.Value;
+            model.UserSettings.PorogMin = (ushort)numericPorogMin.Value;
+            uint unit = (uint)dUnit.BlockNumber;
+            dSearch.EnableSearch = false;
+            Task.Run(() => dController.SetModel(model, 1234, unit));
+        }
+
+        /// <summary>
+        /// Конец чтения (1), записи с проверкой (2) или ошибка (0); может прийти из другого потока
+        /// </summary>
+        private void DController_Completion(uint status, Model model)
+        {
+            if (InvokeRequired)
+            {
+                BeginInvoke(new Controller.FinishExec(DController_Completion), status, model);
+                return;
+            }
+            if (model != null) ShowModel(model);
             dSearch.EnableSearch = true;
         }
         #endregion
