@@ -35,6 +35,11 @@ namespace DPS_CAN_Configurator.Tests
             return (T)form.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
         }
 
+        public static void Call(object form, string name, params object[] args)
+        {
+            form.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+        }
+
         public static MainForm Open(Lang lang)
         {
             MainForm form = new MainForm(lang);

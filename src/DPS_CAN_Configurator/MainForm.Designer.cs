@@ -43,6 +43,8 @@ namespace DPS_CAN_Configurator
             this.buttonRead = new System.Windows.Forms.Button();
             this.buttonWrite = new System.Windows.Forms.Button();
             this.tabControlTables = new System.Windows.Forms.TabControl();
+            this.buttonSave = new System.Windows.Forms.Button();
+            this.buttonLoad = new System.Windows.Forms.Button();
             this.statusStrip.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.numericPorogMax)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.numericPorogMin)).BeginInit();
@@ -161,6 +163,23 @@ namespace DPS_CAN_Configurator
             this.buttonWrite.TabIndex = 11;
             this.buttonWrite.Click += new System.EventHandler(this.buttonWrite_Click);
             // 
+            // buttonSave
+            // 
+            this.buttonSave.Enabled = false;
+            this.buttonSave.Location = new System.Drawing.Point(12, 352);
+            this.buttonSave.Name = "buttonSave";
+            this.buttonSave.Size = new System.Drawing.Size(180, 26);
+            this.buttonSave.TabIndex = 13;
+            this.buttonSave.Click += new System.EventHandler(this.buttonSave_Click);
+            // 
+            // buttonLoad
+            // 
+            this.buttonLoad.Location = new System.Drawing.Point(200, 352);
+            this.buttonLoad.Name = "buttonLoad";
+            this.buttonLoad.Size = new System.Drawing.Size(180, 26);
+            this.buttonLoad.TabIndex = 14;
+            this.buttonLoad.Click += new System.EventHandler(this.buttonLoad_Click);
+            // 
             // tabControlTables
             // 
             this.tabControlTables.Location = new System.Drawing.Point(400, 12);
@@ -173,6 +192,8 @@ namespace DPS_CAN_Configurator
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(984, 600);
+            this.Controls.Add(this.buttonLoad);
+            this.Controls.Add(this.buttonSave);
             this.Controls.Add(this.tabControlTables);
             this.Controls.Add(this.buttonWrite);
             this.Controls.Add(this.buttonRead);
@@ -216,5 +237,7 @@ namespace DPS_CAN_Configurator
         private System.Windows.Forms.Button buttonRead;
         private System.Windows.Forms.Button buttonWrite;
         private System.Windows.Forms.TabControl tabControlTables;
+        private System.Windows.Forms.Button buttonSave;
+        private System.Windows.Forms.Button buttonLoad;
     }
 }

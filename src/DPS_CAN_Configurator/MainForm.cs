@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
+using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using interaction_with_equipment.Equipment;
@@ -39,6 +41,8 @@ namespace DPS_CAN_Configurator
             labelPorogMin.Text = lg.LowThrDPS;
             buttonRead.Text = lg.ReadParam;
             buttonWrite.Text = lg.WriteParam;
+            buttonSave.Text = lg.SaveFile;
+            buttonLoad.Text = lg.ReadFile;
             for (int i = 0; i < 3; i++)
             {
                 DataGridView grid = dGrids[i] = new DataGridView { Dock = DockStyle.Fill };
@@ -149,6 +153,17 @@ namespace DPS_CAN_Configurator
             for (int i = 0; i < 3; i++)
                 dGrids[i].DataSource = tables?[i];
             buttonWrite.Enabled = tables != null;
+            buttonSave.Enabled = true;
+        }
+
+        /// <summary>
+        /// Модель на экране с порогами из полей ввода; таблицы в ней уже правятся в сетках
+        /// </summary>
+        private Model ScreenModel()
+        {
+            dModel.UserSettings.PorogMax = (ushort)numericPorogMax.Value;
+            dModel.UserSettings.PorogMin = (ushort)numericPorogMin.Value;
+            return dModel;
         }
 
         private void buttonRead_Click(object sender, EventArgs e)
@@ -162,9 +177,7 @@ namespace DPS_CAN_Configurator
         /// </summary>
         private void buttonWrite_Click(object sender, EventArgs e)
         {
-            Model model = dModel;
-            model.UserSettings.PorogMax = (ushort)numericPorogMax.Value;
-            model.UserSettings.PorogMin = (ushort)numericPorogMin.Value;
+            Model model = ScreenModel();
             uint unit = (uint)dUnit.BlockNumber;
             dSearch.EnableSearch = false;
             Task.Run(() => dController.SetModel(model, 1234, unit));
@@ -182,6 +195,47 @@ namespace DPS_CAN_Configurator
             }
             if (model != null) ShowModel(model);
             dSearch.EnableSearch = true;
+        }
+        #endregion
+
+        #region Файл настроек
+        private void buttonSave_Click(object sender, EventArgs e)
+        {
+            SaveFileDialog dialog = new SaveFileDialog { Filter = "XML (*.xml)|*.xml" };
+            if (dialog.ShowDialog() == DialogResult.OK) SaveModel(dialog.FileName);
+        }
+
+        private void buttonLoad_Click(object sender, EventArgs e)
+        {
+            OpenFileDialog dialog = new OpenFileDialog { Filter = "XML (*.xml)|*.xml" };
+            if (dialog.ShowDialog() == DialogResult.OK) LoadModel(dialog.FileName);
+        }
+
+        private void SaveModel(string path)
+        {
+            using (FileStream file = File.Create(path))
+                new DataContractSerializer(typeof(Model)).WriteObject(file, ScreenModel());
+        }
+
+        /// <summary>
+        /// Таблицы в файле не хранятся: загруженная модель берёт те, что на экране
+        /// </summary>
+        private void LoadModel(string path)
+        {
+            Model model;
+            try
+            {
+                using (FileStream file = File.OpenRead(path))
+                    model = (Model)new DataContractSerializer(typeof(Model)).ReadObject(file);
+            }
+            catch (Exception)
+            {
+                toolStripStatusLabel.Text = lg.ErrorFormat;
+                return;
+            }
+            model.Table = dModel?.Table;
+            model.Table_ = dModel?.Table_;
+            ShowModel(model);
         }
         #endregion
     }
