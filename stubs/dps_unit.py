@@ -46,6 +46,7 @@ class Unit:
         self.row = None
         self.rows = 0
         self.stored = 0
+        self.busy = 0
 
     def put(self, offset, data):
         self.mem[offset:offset + len(data)] = data
@@ -118,6 +119,9 @@ class Unit:
                 log('bootloader: flash erased')
                 return [frame(0xFB, self.adr, [0])]
         elif pf == 0xFB:
+            if time.monotonic() < self.busy:
+                log('firmware frame %d lost: busy writing' % data[0])
+                return []
             if data[0] == 0:
                 self.row = bytearray()
             if self.row is None:
@@ -128,9 +132,11 @@ class Unit:
                 self.stored += len(self.row)
                 log('firmware row %d: %s; stored %d rows, %d bytes' % (self.rows, self.row.hex(), self.rows, self.stored))
                 self.row = None
-                return [frame(0xFB, self.adr, [0])]
-            if ps == GROUP:
-                return [frame(0xFB, self.adr, [0])]
+            elif ps != GROUP:
+                return []
+            # ответ - после записи, 10 мс на единицу адреса; до него блок кадры не принимает
+            self.busy = time.monotonic() + 0.01 * self.adr
+            return [frame(0xFB, self.adr, [0])]
         return []
 
 
@@ -151,6 +157,8 @@ def main():
     signal.signal(signal.SIGTERM, lambda *a: exit(0))
     print('units %s on %s' % (', '.join('%d (type %d)' % (u.adr, u.typ) for u in units), link), flush=True)
 
+    later = []  # (когда, кадры) ответов блоков, занятых записью
+
     def send(items):
         for f in items:
             try:
@@ -162,7 +170,8 @@ def main():
     start = next_values = time.monotonic()
     try:
         while True:
-            ready, _, _ = select.select([master], [], [], max(0.0, next_values - time.monotonic()))
+            due = min([next_values] + [when for when, _ in later])
+            ready, _, _ = select.select([master], [], [], max(0.0, due - time.monotonic()))
             if ready:
                 buf += os.read(master, 4096)
             while len(buf) >= 21:
@@ -175,7 +184,11 @@ def main():
                 print('rx PF %02X PS %02X: %s' % (pf, ps, data.hex()), flush=True)
                 for unit in units:
                     if ps in (unit.adr, GROUP):
-                        send(unit.take(pf, ps, data, lambda text, u=unit: print('unit %d: %s' % (u.adr, text), flush=True)))
+                        replies = unit.take(pf, ps, data, lambda text, u=unit: print('unit %d: %s' % (u.adr, text), flush=True))
+                        later.append((unit.busy, replies))
+            for item in [item for item in later if item[0] <= time.monotonic()]:
+                later.remove(item)
+                send(item[1])
             if time.monotonic() >= next_values:
                 for unit in units:
                     send(unit.values(time.monotonic() - start))

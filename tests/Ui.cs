@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 using interaction_with_equipment.Equipment;
 using Xunit;
 using Operation = interaction_with_equipment.Equipment.Operation;
@@ -38,6 +39,28 @@ namespace DPS_CAN_Configurator.Tests
         public static void Call(object form, string name, params object[] args)
         {
             form.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, args);
+        }
+
+        /// <summary>
+        /// Отвечает на диалог выбора файла, как пользователь: вписывает имя и нажимает «Open»
+        /// </summary>
+        public static void AnswerFileDialog(string path)
+        {
+            Timer timer = new Timer { Interval = 50 };
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form dialog in Application.OpenForms)
+                {
+                    ComboBox name = dialog.Controls.OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle != ComboBoxStyle.DropDownList);
+                    Button open = dialog.Controls.OfType<Button>().FirstOrDefault(b => b.Text == "Open");
+                    if (name == null || open == null) continue;
+                    timer.Dispose();
+                    name.Text = path;
+                    open.PerformClick();
+                    return;
+                }
+            };
+            timer.Start();
         }
 
         public static MainForm Open(Lang lang)

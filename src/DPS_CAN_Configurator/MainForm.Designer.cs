@@ -45,6 +45,9 @@ namespace DPS_CAN_Configurator
             this.tabControlTables = new System.Windows.Forms.TabControl();
             this.buttonSave = new System.Windows.Forms.Button();
             this.buttonLoad = new System.Windows.Forms.Button();
+            this.buttonReset = new System.Windows.Forms.Button();
+            this.buttonUpdate = new System.Windows.Forms.Button();
+            this.buttonUpdateGroup = new System.Windows.Forms.Button();
             this.statusStrip.SuspendLayout();
             ((System.ComponentModel.ISupportInitialize)(this.numericPorogMax)).BeginInit();
             ((System.ComponentModel.ISupportInitialize)(this.numericPorogMin)).BeginInit();
@@ -180,6 +183,33 @@ namespace DPS_CAN_Configurator
             this.buttonLoad.TabIndex = 14;
             this.buttonLoad.Click += new System.EventHandler(this.buttonLoad_Click);
             // 
+            // buttonReset
+            // 
+            this.buttonReset.Enabled = false;
+            this.buttonReset.Location = new System.Drawing.Point(12, 384);
+            this.buttonReset.Name = "buttonReset";
+            this.buttonReset.Size = new System.Drawing.Size(180, 26);
+            this.buttonReset.TabIndex = 15;
+            this.buttonReset.Click += new System.EventHandler(this.buttonReset_Click);
+            // 
+            // buttonUpdate
+            // 
+            this.buttonUpdate.Enabled = false;
+            this.buttonUpdate.Location = new System.Drawing.Point(200, 384);
+            this.buttonUpdate.Name = "buttonUpdate";
+            this.buttonUpdate.Size = new System.Drawing.Size(180, 26);
+            this.buttonUpdate.TabIndex = 16;
+            this.buttonUpdate.Click += new System.EventHandler(this.buttonUpdate_Click);
+            // 
+            // buttonUpdateGroup
+            // 
+            this.buttonUpdateGroup.Location = new System.Drawing.Point(200, 416);
+            this.buttonUpdateGroup.Name = "buttonUpdateGroup";
+            this.buttonUpdateGroup.Size = new System.Drawing.Size(180, 26);
+            this.buttonUpdateGroup.TabIndex = 17;
+            this.buttonUpdateGroup.Visible = false;
+            this.buttonUpdateGroup.Click += new System.EventHandler(this.buttonUpdate_Click);
+            // 
             // tabControlTables
             // 
             this.tabControlTables.Location = new System.Drawing.Point(400, 12);
@@ -192,6 +222,9 @@ namespace DPS_CAN_Configurator
             this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(984, 600);
+            this.Controls.Add(this.buttonUpdateGroup);
+            this.Controls.Add(this.buttonUpdate);
+            this.Controls.Add(this.buttonReset);
             this.Controls.Add(this.buttonLoad);
             this.Controls.Add(this.buttonSave);
             this.Controls.Add(this.tabControlTables);
@@ -239,5 +272,8 @@ namespace DPS_CAN_Configurator
         private System.Windows.Forms.TabControl tabControlTables;
         private System.Windows.Forms.Button buttonSave;
         private System.Windows.Forms.Button buttonLoad;
+        private System.Windows.Forms.Button buttonReset;
+        private System.Windows.Forms.Button buttonUpdate;
+        private System.Windows.Forms.Button buttonUpdateGroup;
     }
 }

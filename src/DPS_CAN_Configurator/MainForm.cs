@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -22,12 +23,18 @@ namespace DPS_CAN_Configurator
         /// Подключенный блок: адрес и производственные настройки
         /// </summary>
         private ProdSettingsJ1939_ dUnit;
+        /// <summary>
+        /// Все блоки, ответившие при поиске
+        /// </summary>
+        private List<ProdSettingsJ1939_> dUnits;
         private Controller dController;
         /// <summary>
         /// Настройки блока на экране
         /// </summary>
         private Model dModel;
         private DataGridView[] dGrids = new DataGridView[3];
+        private DefaultJ1939 dDefault = new DefaultJ1939();
+        private WriteFirmwareJ1939 dFirmware = new WriteFirmwareJ1939();
 
         public MainForm(Lang l)
         {
@@ -43,6 +50,9 @@ namespace DPS_CAN_Configurator
             buttonWrite.Text = lg.WriteParam;
             buttonSave.Text = lg.SaveFile;
             buttonLoad.Text = lg.ReadFile;
+            buttonReset.Text = dDefault.Name = lg.Reset;
+            buttonUpdate.Text = dFirmware.Name = lg.Update;
+            dFirmware.Completion += DFirmware_Completion;
             for (int i = 0; i < 3; i++)
             {
                 DataGridView grid = dGrids[i] = new DataGridView { Dock = DockStyle.Fill };
@@ -99,13 +109,16 @@ namespace DPS_CAN_Configurator
         {
             labelInfo.Text = "";
             labelValue.Text = "";
-            buttonRead.Enabled = pr != null;
+            buttonRead.Enabled = buttonReset.Enabled = buttonUpdate.Enabled = pr != null;
+            buttonUpdateGroup.Visible = pr != null && pr.Count > 1;
             if (pr == null)
             {
                 if (Link.GetSerialPortsName().Count == 0) toolStripStatusLabel.Text = lg.ErrorCOMport;
                 return;
             }
+            dUnits = pr;
             dUnit = pr[index];
+            buttonUpdateGroup.Text = lg.Update + " (" + string.Join(", ", pr.Select(u => u.BlockNumber)) + ")";
             ProdSettingsJ1939 p = dUnit.pCAN;
             labelInfo.Text = string.Join("\n", p.TypeDevice, p.SerialNumber, p.ConfigVer, p.FirmwareVer, p.ProtocolVer, p.HardwareVer,
                                          string.Format("{0:00}.{1:00}.{2}", p.Date1[0], p.Date1[1], BitConverter.ToUInt16(p.Date1, 2)));
@@ -236,6 +249,35 @@ namespace DPS_CAN_Configurator
             model.Table = dModel?.Table;
             model.Table_ = dModel?.Table_;
             ShowModel(model);
+        }
+        #endregion
+
+        #region Сброс и обновление ПО
+        private void buttonReset_Click(object sender, EventArgs e)
+        {
+            dDefault.Start(dUnit.BlockNumber);
+        }
+
+        /// <summary>
+        /// Обновление подключенного блока или, групповой кнопкой, всех блоков на линии; файл .cod спрашивает сама операция
+        /// </summary>
+        private void buttonUpdate_Click(object sender, EventArgs e)
+        {
+            byte type = (byte)dUnit.pCAN.TypeDevice;
+            dSearch.EnableSearch = false;
+            bool started = sender == buttonUpdateGroup
+                ? dFirmware.Start(dUnits.Select(u => (byte)u.BlockNumber).ToArray(), type, false)
+                : dFirmware.Start((byte)dUnit.BlockNumber, type, false);
+            if (!started) DFirmware_Completion(false);
+        }
+
+        /// <summary>
+        /// Итог обновления встаёт в строку состояния после последнего сообщения самой операции
+        /// </summary>
+        private void DFirmware_Completion(bool b)
+        {
+            BeginInvoke(new Operation.Operation.Prgr(Operation.Operation.InProgress), 100, b ? lg.Success : lg.Error);
+            dSearch.EnableSearch = true;
         }
         #endregion
     }

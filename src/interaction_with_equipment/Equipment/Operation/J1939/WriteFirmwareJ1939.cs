@@ -340,17 +340,13 @@ namespace interaction_with_equipment.Equipment.Operation.J1939
                     {
                         EventProgress((int)(100d / dNumStr * dStr), Name + " - Выполняю...");
 
-                        // In group mode each acknowledgement advances by one frame rather than one
-                        // row.
-                        dIndexCAN++;
-
                         if (dIndexCAN == (FWstrdata.Length % 7 == 0 ? FWstrdata.Length / 7 : FWstrdata.Length / 7 + 1))
                         {
                             dStr++;
                             dIndexFWdata += FWdata[dIndexFWdata] + 5;
 
                             //конец выполнения
-                            if (dStr == dNumStr - 1)
+                            if (dStr == dNumStr)
                             {
                                 Stop();
                                 Completion?.Invoke(true);
@@ -379,6 +375,10 @@ namespace interaction_with_equipment.Equipment.Operation.J1939
                             Completion?.Invoke(false);
                             EventProgress(100, Name + " - Ошибка!");
                         }
+                        // In group mode each acknowledgement advances by one frame rather than one
+                        // row; every unit answers each frame again.
+                        dIndexCAN++;
+                        ListBoot.Clear();
 
                         dTimeOut = 500; //таймаут посылок
                     }
