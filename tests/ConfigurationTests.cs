@@ -34,98 +34,66 @@ namespace DPS_CAN_Configurator.Tests
         [Fact]
         public void ReadShowsTheUnitsThresholdsAndTables()
         {
-            using (new StandIn("1:30:1001"))
+            Ui.WithUnits(lang, (form, unit) =>
             {
-                MainForm form = Ui.Open(lang);
-                try
-                {
-                    Read(form, lang);
-                    Assert.Equal(3000, Ui.Get<NumericUpDown>(form, "numericPorogMax").Value);
-                    Assert.Equal(500, Ui.Get<NumericUpDown>(form, "numericPorogMin").Value);
-                    Assert.Equal(5, Table(form, 2).Rows.Count);
-                    Assert.Equal((ushort)4000, Table(form, 2).Rows[4][1]);
-                    Assert.Equal(3000f, Table(form, 2).Rows[4][2]);
-                    Assert.True(Ui.Get<Button>(form, "buttonWrite").Enabled);
-                }
-                finally
-                {
-                    Ui.Close(form);
-                }
-            }
+                Read(form, lang);
+                Assert.Equal(3000, Ui.Get<NumericUpDown>(form, "numericPorogMax").Value);
+                Assert.Equal(500, Ui.Get<NumericUpDown>(form, "numericPorogMin").Value);
+                Assert.Equal(5, Table(form, 2).Rows.Count);
+                Assert.Equal((ushort)4000, Table(form, 2).Rows[4][1]);
+                Assert.Equal(3000f, Table(form, 2).Rows[4][2]);
+                Assert.True(Ui.Get<Button>(form, "buttonWrite").Enabled);
+            }, "1:30:1001");
         }
 
         [Fact]
         public void WriteSendsTheEditedThresholdAndTableRowAndReadsThemBack()
         {
-            using (StandIn unit = new StandIn("1:30:1001"))
+            Ui.WithUnits(lang, (form, unit) =>
             {
-                MainForm form = Ui.Open(lang);
-                try
-                {
-                    List<uint> completions = Read(form, lang);
-                    Ui.Get<NumericUpDown>(form, "numericPorogMax").Value = 3333;
-                    Table(form, 0).Rows[1][1] = (ushort)1111;
-                    Ui.Get<Button>(form, "buttonWrite").PerformClick();
-                    Assert.True(Ui.Pump(() => completions.Count == 2));
-                    Assert.Equal(2u, completions[1]);
-                    Assert.True(unit.Has("write 0x08007800, 11 words: 00000000000000000100ff1800000000000000006400000008000400050df401"));
-                    Assert.True(unit.Has("write 0x08007C00, 252 words: 00000000000000005704000000007a43"));
-                    Assert.True(unit.Has("reboot"));
-                    Assert.Equal(3333, Ui.Get<NumericUpDown>(form, "numericPorogMax").Value);
-                    Assert.Equal((ushort)1111, Table(form, 0).Rows[1][1]);
-                    Assert.Equal(lang.SuccessSave, Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel").Text);
-                }
-                finally
-                {
-                    Ui.Close(form);
-                }
-            }
+                List<uint> completions = Read(form, lang);
+                Ui.Get<NumericUpDown>(form, "numericPorogMax").Value = 3333;
+                Table(form, 0).Rows[1][1] = (ushort)1111;
+                Ui.Get<Button>(form, "buttonWrite").PerformClick();
+                Assert.True(Ui.Pump(() => completions.Count == 2));
+                Assert.Equal(2u, completions[1]);
+                Assert.True(unit.Has("write 0x08007800, 11 words: 00000000000000000100ff1800000000000000006400000008000400050df401"));
+                Assert.True(unit.Has("write 0x08007C00, 252 words: 00000000000000005704000000007a43"));
+                Assert.True(unit.Has("reboot"));
+                Assert.Equal(3333, Ui.Get<NumericUpDown>(form, "numericPorogMax").Value);
+                Assert.Equal((ushort)1111, Table(form, 0).Rows[1][1]);
+                Assert.Equal(lang.SuccessSave, Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel").Text);
+            }, "1:30:1001");
         }
 
         [Fact]
         public void TypeTwentyEightTableIsShownInThousandthsAndWrittenScaledBack()
         {
-            using (StandIn unit = new StandIn("1:28:1001"))
+            Ui.WithUnits(lang, (form, unit) =>
             {
-                MainForm form = Ui.Open(lang);
-                try
-                {
-                    List<uint> completions = Read(form, lang);
-                    Assert.Equal(1f, Table(form, 0).Rows[1][1]);
-                    Table(form, 0).Rows[1][1] = 2.5f;
-                    Ui.Get<Button>(form, "buttonWrite").PerformClick();
-                    Assert.True(Ui.Pump(() => completions.Count == 2));
-                    Assert.Equal(2u, completions[1]);
-                    Assert.True(unit.Has("write 0x08007C00, 252 words: 0000000000000000c409000000007a43"));
-                    Assert.Equal(2.5f, Table(form, 0).Rows[1][1]);
-                }
-                finally
-                {
-                    Ui.Close(form);
-                }
-            }
+                List<uint> completions = Read(form, lang);
+                Assert.Equal(1f, Table(form, 0).Rows[1][1]);
+                Table(form, 0).Rows[1][1] = 2.5f;
+                Ui.Get<Button>(form, "buttonWrite").PerformClick();
+                Assert.True(Ui.Pump(() => completions.Count == 2));
+                Assert.Equal(2u, completions[1]);
+                Assert.True(unit.Has("write 0x08007C00, 252 words: 0000000000000000c409000000007a43"));
+                Assert.Equal(2.5f, Table(form, 0).Rows[1][1]);
+            }, "1:28:1001");
         }
 
         [Fact]
         public void WriteToAnUnknownDeviceTypeEndsInError()
         {
-            using (StandIn unit = new StandIn("1:29:1001"))
+            Ui.WithUnits(lang, (form, unit) =>
             {
-                MainForm form = Ui.Open(lang);
-                try
-                {
-                    List<uint> completions = Read(form, lang);
-                    Ui.Get<Button>(form, "buttonWrite").PerformClick();
-                    Assert.True(Ui.Pump(() => completions.Count == 2));
-                    Assert.Equal(0u, completions[1]);
-                    Assert.False(unit.Has("write 0x08007C00"));
-                    Assert.True(Ui.Pump(() => Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel").Text == lang.Error));
-                }
-                finally
-                {
-                    Ui.Close(form);
-                }
-            }
+                List<uint> completions = Read(form, lang);
+                Ui.Get<Button>(form, "buttonWrite").PerformClick();
+                Assert.True(Ui.Pump(() => completions.Count == 2));
+                Assert.Equal(0u, completions[1]);
+                Assert.False(unit.Has("write 0x08007C00"));
+                Assert.True(Ui.Pump(() => Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel").Text == lang.Error));
+            }, "1:29:1001");
         }
     }
 }

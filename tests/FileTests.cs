@@ -15,32 +15,23 @@ namespace DPS_CAN_Configurator.Tests
         [Fact]
         public void SavedModelLoadsBackWithTheSameSettingsAndTheTablesOnScreen()
         {
-            string path = Path.GetTempFileName();
-            using (new StandIn("1:30:1001"))
+            string path = Path.Combine(Path.GetTempPath(), "model.xml");
+            Ui.WithUnits(lang, (form, unit) =>
             {
-                MainForm form = Ui.Open(lang);
-                try
-                {
-                    ConfigurationTests.Read(form, lang);
-                    NumericUpDown porogMax = Ui.Get<NumericUpDown>(form, "numericPorogMax");
-                    porogMax.Value = 3100;
-                    Ui.Call(form, "SaveModel", path);
-                    porogMax.Value = 4444;
-                    DataGridView grid = Ui.Get<DataGridView[]>(form, "dGrids")[0];
-                    DataTable table = (DataTable)grid.DataSource;
-                    Ui.Call(form, "LoadModel", path);
-                    Assert.Equal(3100, porogMax.Value);
-                    Assert.Equal(500, Ui.Get<NumericUpDown>(form, "numericPorogMin").Value);
-                    Assert.Equal(1001u, Ui.Get<Model>(form, "dModel").ProdSettings.SerialNumber);
-                    Assert.Same(table, grid.DataSource);
-                    Assert.True(Ui.Get<Button>(form, "buttonWrite").Enabled);
-                }
-                finally
-                {
-                    Ui.Close(form);
-                    File.Delete(path);
-                }
-            }
+                ConfigurationTests.Read(form, lang);
+                NumericUpDown porogMax = Ui.Get<NumericUpDown>(form, "numericPorogMax");
+                porogMax.Value = 3100;
+                Ui.Call(form, "SaveModel", path);
+                porogMax.Value = 4444;
+                DataGridView grid = Ui.Get<DataGridView[]>(form, "dGrids")[0];
+                DataTable table = (DataTable)grid.DataSource;
+                Ui.Call(form, "LoadModel", path);
+                Assert.Equal(3100, porogMax.Value);
+                Assert.Equal(500, Ui.Get<NumericUpDown>(form, "numericPorogMin").Value);
+                Assert.Equal(1001u, Ui.Get<Model>(form, "dModel").ProdSettings.SerialNumber);
+                Assert.Same(table, grid.DataSource);
+                Assert.True(Ui.Get<Button>(form, "buttonWrite").Enabled);
+            }, "1:30:1001");
         }
 
         [Fact]

@@ -55,23 +55,15 @@ namespace DPS_CAN_Configurator.Tests
         [Fact]
         public void WithSeveralUnitsTheUserChoosesOne()
         {
-            using (new StandIn("1:30:1001", "2:31:2002"))
+            Ui.WithUnits(lang, (form, unit) =>
             {
-                MainForm form = Ui.Open(lang);
-                try
-                {
-                    ComboBox units = Ui.Get<ComboBox>(form, "comboBoxUnits");
-                    Assert.True(Ui.Pump(() => units.Items.Count == 2));
-                    Assert.Equal(lang.Multiple, Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel").Text);
-                    units.SelectedItem = 2;
-                    Label info = Ui.Get<Label>(form, "labelInfo");
-                    Assert.True(Ui.Pump(() => info.Text.StartsWith("31\n2002\n")), info.Text);
-                }
-                finally
-                {
-                    Ui.Close(form);
-                }
-            }
+                ComboBox units = Ui.Get<ComboBox>(form, "comboBoxUnits");
+                Assert.True(Ui.Pump(() => units.Items.Count == 2));
+                Assert.Equal(lang.Multiple, Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel").Text);
+                units.SelectedItem = 2;
+                Label info = Ui.Get<Label>(form, "labelInfo");
+                Assert.True(Ui.Pump(() => info.Text.StartsWith("31\n2002\n")), info.Text);
+            }, "1:30:1001", "2:31:2002");
         }
     }
 }

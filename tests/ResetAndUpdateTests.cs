@@ -28,7 +28,7 @@ namespace DPS_CAN_Configurator.Tests
                 file.AddRange(row);
             }
             file.AddRange(new byte[] { 0xAA, 0xBB, type, 0, 0, 0 });
-            string path = Path.GetTempFileName();
+            string path = Path.Combine(Path.GetTempPath(), "fw" + type + ".cod");
             File.WriteAllBytes(path, file.ToArray());
             return path;
         }
@@ -49,28 +49,20 @@ namespace DPS_CAN_Configurator.Tests
         [Fact]
         public void ResetThenReadShowsTheDefaults()
         {
-            using (StandIn unit = new StandIn("1:30:1001"))
+            Ui.WithUnits(lang, (form, unit) =>
             {
-                MainForm form = Ui.Open(lang);
-                try
-                {
-                    List<uint> completions = ConfigurationTests.Read(form, lang);
-                    NumericUpDown porogMax = Ui.Get<NumericUpDown>(form, "numericPorogMax");
-                    porogMax.Value = 3333;
-                    Ui.Get<Button>(form, "buttonWrite").PerformClick();
-                    Assert.True(Ui.Pump(() => completions.Count == 2));
-                    Ui.Get<Button>(form, "buttonReset").PerformClick();
-                    Assert.True(Ui.Pump(() => unit.Has("unit 1: defaults restored")));
-                    Assert.StartsWith(lang.Reset, Status(form).Text);
-                    Ui.Get<Button>(form, "buttonRead").PerformClick();
-                    Assert.True(Ui.Pump(() => completions.Count == 3));
-                    Assert.Equal(3000, porogMax.Value);
-                }
-                finally
-                {
-                    Ui.Close(form);
-                }
-            }
+                List<uint> completions = ConfigurationTests.Read(form, lang);
+                NumericUpDown porogMax = Ui.Get<NumericUpDown>(form, "numericPorogMax");
+                porogMax.Value = 3333;
+                Ui.Get<Button>(form, "buttonWrite").PerformClick();
+                Assert.True(Ui.Pump(() => completions.Count == 2));
+                Ui.Get<Button>(form, "buttonReset").PerformClick();
+                Assert.True(Ui.Pump(() => unit.Has("unit 1: defaults restored")));
+                Assert.StartsWith(lang.Reset, Status(form).Text);
+                Ui.Get<Button>(form, "buttonRead").PerformClick();
+                Assert.True(Ui.Pump(() => completions.Count == 3));
+                Assert.Equal(3000, porogMax.Value);
+            }, "1:30:1001");
         }
 
         [Fact]
@@ -78,24 +70,15 @@ namespace DPS_CAN_Configurator.Tests
         {
             string[] rows;
             string cod = Cod(30, out rows);
-            using (StandIn unit = new StandIn("1:30:1001"))
+            Ui.WithUnits(lang, (form, unit) =>
             {
-                MainForm form = Ui.Open(lang);
-                try
-                {
-                    Update(form, "buttonUpdate", cod);
-                    Assert.True(Ui.Pump(() => Status(form).Text == lang.Success), Status(form).Text);
-                    for (int i = 0; i < 3; i++)
-                        Assert.True(unit.Has("unit 1: firmware row " + (i + 1) + ": " + rows[i] + ";"), rows[i]);
-                    Assert.True(unit.Has("stored 3 rows, 52 bytes"));
-                    Assert.Equal(3, unit.Count("firmware row"));
-                }
-                finally
-                {
-                    Ui.Close(form);
-                    File.Delete(cod);
-                }
-            }
+                Update(form, "buttonUpdate", cod);
+                Assert.True(Ui.Pump(() => Status(form).Text == lang.Success), Status(form).Text);
+                for (int i = 0; i < 3; i++)
+                    Assert.True(unit.Has("unit 1: firmware row " + (i + 1) + ": " + rows[i] + ";"), rows[i]);
+                Assert.True(unit.Has("stored 3 rows, 52 bytes"));
+                Assert.Equal(3, unit.Count("firmware row"));
+            }, "1:30:1001");
         }
 
         [Fact]
@@ -103,21 +86,12 @@ namespace DPS_CAN_Configurator.Tests
         {
             string[] rows;
             string cod = Cod(31, out rows);
-            using (StandIn unit = new StandIn("1:30:1001"))
+            Ui.WithUnits(lang, (form, unit) =>
             {
-                MainForm form = Ui.Open(lang);
-                try
-                {
-                    Update(form, "buttonUpdate", cod);
-                    Assert.True(Ui.Pump(() => Status(form).Text == lang.Error), Status(form).Text);
-                    Assert.False(unit.Has("reboot"));
-                }
-                finally
-                {
-                    Ui.Close(form);
-                    File.Delete(cod);
-                }
-            }
+                Update(form, "buttonUpdate", cod);
+                Assert.True(Ui.Pump(() => Status(form).Text == lang.Error), Status(form).Text);
+                Assert.False(unit.Has("reboot"));
+            }, "1:30:1001");
         }
 
         [Fact]
@@ -125,30 +99,21 @@ namespace DPS_CAN_Configurator.Tests
         {
             string[] rows;
             string cod = Cod(30, out rows);
-            using (StandIn unit = new StandIn("1:30:1001", "2:30:2002"))
+            Ui.WithUnits(lang, (form, unit) =>
             {
-                MainForm form = Ui.Open(lang);
-                try
+                ComboBox units = Ui.Get<ComboBox>(form, "comboBoxUnits");
+                Assert.True(Ui.Pump(() => units.Items.Count == 2));
+                units.SelectedItem = 1;
+                Update(form, "buttonUpdateGroup", cod);
+                Assert.True(Ui.Pump(() => Status(form).Text == lang.Success), Status(form).Text);
+                for (int u = 1; u <= 2; u++)
                 {
-                    ComboBox units = Ui.Get<ComboBox>(form, "comboBoxUnits");
-                    Assert.True(Ui.Pump(() => units.Items.Count == 2));
-                    units.SelectedItem = 1;
-                    Update(form, "buttonUpdateGroup", cod);
-                    Assert.True(Ui.Pump(() => Status(form).Text == lang.Success), Status(form).Text);
-                    for (int u = 1; u <= 2; u++)
-                    {
-                        for (int i = 0; i < 3; i++)
-                            Assert.True(unit.Has("unit " + u + ": firmware row " + (i + 1) + ": " + rows[i] + ";"), u + ": " + rows[i]);
-                        Assert.True(unit.Has("unit " + u + ": firmware row 3: " + rows[2] + "; stored 3 rows, 52 bytes"));
-                    }
-                    Assert.Equal(6, unit.Count("firmware row"));
+                    for (int i = 0; i < 3; i++)
+                        Assert.True(unit.Has("unit " + u + ": firmware row " + (i + 1) + ": " + rows[i] + ";"), u + ": " + rows[i]);
+                    Assert.True(unit.Has("unit " + u + ": firmware row 3: " + rows[2] + "; stored 3 rows, 52 bytes"));
                 }
-                finally
-                {
-                    Ui.Close(form);
-                    File.Delete(cod);
-                }
-            }
+                Assert.Equal(6, unit.Count("firmware row"));
+            }, "1:30:1001", "2:30:2002");
         }
     }
 }

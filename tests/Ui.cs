@@ -71,6 +71,25 @@ namespace DPS_CAN_Configurator.Tests
         }
 
         /// <summary>
+        /// Тест с окном программы и заглушкой блоков units
+        /// </summary>
+        public static void WithUnits(Lang lang, Action<MainForm, StandIn> test, params string[] units)
+        {
+            using (StandIn unit = new StandIn(units))
+            {
+                MainForm form = Open(lang);
+                try
+                {
+                    test(form, unit);
+                }
+                finally
+                {
+                    Close(form);
+                }
+            }
+        }
+
+        /// <summary>
         /// Окно закрывается, а его поиск и подписка на ход операций больше не мешают следующему тесту
         /// </summary>
         public static void Close(MainForm form)
