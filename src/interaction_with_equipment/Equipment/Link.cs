@@ -9,7 +9,7 @@ using System.Windows.Forms;
 namespace interaction_with_equipment.Equipment
 {
     /// <summary>
-    /// Owns the serial port and the 1 ms tick, and forwards received bytes and ticks to the form
+    /// Owns the serial port and the tick, and forwards received bytes and ticks to the form
     /// thread through Sinc, so handlers run one at a time.
     /// </summary>
     static class Link
@@ -33,8 +33,9 @@ namespace interaction_with_equipment.Equipment
             Port.DataReceived += ReceivedByte;
             TicTimer.Elapsed += TicTimer_Tick;
             // A 1 ms interval is only requested; Windows timer resolution usually makes real ticks
-            // coarser, so tick-based timeouts last longer in wall time.
-            TicTimer.Interval = 1;
+            // about 15.6 ms, and tick-based timeouts are counted for that. Mono gives real 1 ms ticks,
+            // so there the period is set to what Windows gives.
+            TicTimer.Interval = Type.GetType("Mono.Runtime") == null ? 1 : 15.6;
             TicTimer.AutoReset = true;
             TicTimer.Start();
 

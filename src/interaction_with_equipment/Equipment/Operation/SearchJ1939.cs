@@ -8,7 +8,7 @@ namespace interaction_with_equipment.Equipment.Operation
 {
     /// <summary>
     /// Drives sensor search: picks a COM port, requests production settings, unlocks the chosen
-    /// sensor and polls its values. While EnableSearch is set, the 1 ms tick restarts the search
+    /// sensor and polls its values. While EnableSearch is set, the link tick restarts the search
     /// whenever no sensor is connected.
     /// </summary>
     class SearchJ1939

@@ -76,7 +76,7 @@ namespace interaction_with_equipment.Equipment.Protocol.J1939
         public int Timeout { get; set; } = 0;
 
         /// <summary>
-        /// Called once per protocol tick (about 1 ms), so Timeout counts down in ticks; zero means
+        /// Called once per protocol tick (about 15.6 ms), so Timeout counts down in ticks; zero means
         /// no reply is awaited and nothing is counted.
         /// </summary>
         public void Tic()
