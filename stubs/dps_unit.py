@@ -107,6 +107,8 @@ class Unit:
             log('reboot')
         elif pf == 0xEB:
             self.defaults()
+            # стирание и запись флеш-памяти настроек: 0,5 с блок не отвечает и не шлёт значений
+            self.busy = time.monotonic() + 0.5
             log('defaults restored')
         elif pf == 0xFA:
             if data[0] != self.typ:
@@ -191,7 +193,8 @@ def main():
                 send(item[1])
             if time.monotonic() >= next_values:
                 for unit in units:
-                    send(unit.values(time.monotonic() - start))
+                    if unit.busy <= time.monotonic():
+                        send(unit.values(time.monotonic() - start))
                 next_values = max(next_values + 0.02, time.monotonic())
     finally:
         os.unlink(link)
