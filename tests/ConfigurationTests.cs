@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
+using interaction_with_equipment.Equipment.Operation.J1939;
 using Xunit;
 
 namespace DPS_CAN_Configurator.Tests
@@ -94,6 +95,28 @@ namespace DPS_CAN_Configurator.Tests
                 Assert.False(unit.Has("write 0x08007C00"));
                 Assert.True(Ui.Pump(() => Ui.Get<ToolStripStatusLabel>(form, "toolStripStatusLabel").Text == lang.Error));
             }, "1:29:1001");
+        }
+
+        [Fact]
+        public void ReadStepsStoppedBeforeTheirTimeRunsOutReportNothing()
+        {
+            Ui.WithUnits(lang, (form, unit) =>
+            {
+                Assert.True(Ui.Pump(() => Ui.Get<Button>(form, "buttonRead").Enabled));
+                List<bool> completions = new List<bool>();
+                GetUserSettingsJ1939 user = new GetUserSettingsJ1939();
+                GetParametrJ1939 parametr = new GetParametrJ1939();
+                GetTableJ1939 table = new GetTableJ1939();
+                user.Completion += (b, pr) => completions.Add(b);
+                parametr.Completion += (b, pr) => completions.Add(b);
+                table.Completion += (b, pr) => completions.Add(b);
+                Assert.True(user.Start((byte)7, 10) && parametr.Start((byte)7, 10) && table.Start((byte)7, 10));
+                user.Stop();
+                parametr.Stop();
+                table.Stop();
+                Ui.Pump(() => completions.Count != 0, 1000);
+                Assert.Empty(completions);
+            }, "1:30:1001");
         }
     }
 }

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using interaction_with_equipment.Equipment;
+using interaction_with_equipment.Equipment.Operation.J1939;
 using Xunit;
 
 namespace DPS_CAN_Configurator.Tests
@@ -114,6 +116,42 @@ namespace DPS_CAN_Configurator.Tests
                 }
                 Assert.Equal(6, unit.Count("firmware row"));
             }, "1:30:1001", "2:30:2002");
+        }
+
+        /// <summary>
+        /// Обновление, у которого линия закрывается, когда операция сообщает message: итоги операции в списке
+        /// </summary>
+        private static List<bool> UpdateWithLineLostAt(MainForm form, string message)
+        {
+            string[] rows;
+            WriteFirmwareJ1939 firmware = Ui.Get<WriteFirmwareJ1939>(form, "dFirmware");
+            List<bool> completions = new List<bool>();
+            firmware.Completion += completions.Add;
+            firmware.Progress += (percent, text) => { if (text.EndsWith(message)) Link.Port.Close(); };
+            Update(form, "buttonUpdate", Cod(30, out rows));
+            Assert.True(Ui.Pump(() => completions.Count != 0));
+            Ui.Pump(() => completions.Count > 1, 2000);
+            return completions;
+        }
+
+        [Fact]
+        public void AFrameThatCannotBeSentEndsTheUpdateOnceWithAnError()
+        {
+            Ui.WithUnits(lang, (form, unit) =>
+            {
+                Assert.Equal(new[] { false }, UpdateWithLineLostAt(form, "Выполняю..."));
+                Assert.False(unit.Has("firmware row"));
+            }, "1:30:1001");
+        }
+
+        [Fact]
+        public void AResetThatCannotBeSentWhileEnteringTheBootloaderEndsTheUpdateOnce()
+        {
+            Ui.WithUnits(lang, (form, unit) =>
+            {
+                Assert.Equal(new[] { false }, UpdateWithLineLostAt(form, "Получаем информацию о загрузчике..."));
+                Assert.False(unit.Has("flash erased"));
+            }, "1:30:1001");
         }
     }
 }

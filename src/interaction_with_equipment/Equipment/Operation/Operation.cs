@@ -69,8 +69,9 @@ namespace interaction_with_equipment.Equipment.Operation
             if(percent >= 100)//В процессе, по таймауту сбрасываем в 0
             {
                 prevmes = message;
-                // Start on a running timer does not restart its interval, so the reset happens 550
-                // ms after the first such report, not the last one.
+                // Start on a running timer does not restart its interval, so it is stopped first:
+                // the reset happens 550 ms after the last such report.
+                dTimerPrBar.Stop();
                 dTimerPrBar.Start();
             }
             else

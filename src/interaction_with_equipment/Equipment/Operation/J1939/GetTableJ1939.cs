@@ -130,6 +130,7 @@ namespace interaction_with_equipment.Equipment.Operation.J1939
                 dCmdJ1939.NoReqest = false;
                 if (dCmdJ1939.Timeout != 0)
                     dCmdJ1939.Timeout = 0;
+                dTime = 0;
                 IsWork = false;
             }
             EventProgress(100, Name + " - Остановлена!");

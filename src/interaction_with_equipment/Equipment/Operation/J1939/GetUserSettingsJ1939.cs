@@ -144,6 +144,7 @@ namespace interaction_with_equipment.Equipment.Operation.J1939
         {
             dCmdJ1939.NoReqest = false;
             dCmdJ1939.Timeout = 0;
+            dTime = 0;
 
             IsWork = false;
         }

@@ -303,6 +303,7 @@ namespace interaction_with_equipment.Equipment.Operation.J1939
                         Stop();
                         Completion?.Invoke(false);
                         EventProgress(100, Name + " - Ошибка!");
+                        return;
                     }
                 }
 
@@ -374,6 +375,7 @@ namespace interaction_with_equipment.Equipment.Operation.J1939
                             Stop();
                             Completion?.Invoke(false);
                             EventProgress(100, Name + " - Ошибка!");
+                            return;
                         }
                         // In group mode each acknowledgement advances by one frame rather than one
                         // row; every unit answers each frame again.
@@ -478,6 +480,7 @@ namespace interaction_with_equipment.Equipment.Operation.J1939
                             Stop();
                             Completion?.Invoke(false);
                             EventProgress(100, Name + " - Ошибка! (Таймаут входа в загрузчик)");
+                            return;
                         }
                         //--------------------
 
@@ -493,6 +496,7 @@ namespace interaction_with_equipment.Equipment.Operation.J1939
                             Stop();
                             Completion?.Invoke(false);
                             EventProgress(100, Name + " - Ошибка! (Таймаут подтверждения входа в загрузчик)");
+                            return;
                         }
                         dStatus = 0;
                         dTimeOut = 30; //таймаут посылок
