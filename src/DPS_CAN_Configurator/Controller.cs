@@ -241,6 +241,7 @@ namespace DPS_CAN_Configurator
                     Operation.Operation.InProgress(75, lg.ReadTable);
                 dError = 0;
                 dModelRx.Parametr = pr[0].pCAN;
+                dGetParametr.Stop();
                 System.Diagnostics.Debug.WriteLine("Параметры получены!");
                 dGetTable.Start((byte)dAdress, 100);
             }
@@ -262,6 +263,7 @@ namespace DPS_CAN_Configurator
         {
             if (b)
             {
+                dGetTable.Stop();
                 dModelRx.Table = pr[0].DataTablCAN;
                 // Keeps both the raw tables and the converted copies for exactly three tables.
                 dModelRx.Table_ = new DataTable[3];
